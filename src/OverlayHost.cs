@@ -276,7 +276,7 @@ internal sealed class OverlayHost : Panel
         }
 
         var localLeft = _pulsePosition <= travelWidth ? _pulsePosition : travelWidth * 2 - _pulsePosition;
-        _progressBar.Left = Math.Clamp(localLeft, 0, travelWidth);
+        _progressBar.Left = Math.Min(Math.Max(localLeft, 0), travelWidth);
     }
 
     private void CenterCard()
