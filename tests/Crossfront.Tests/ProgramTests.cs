@@ -93,7 +93,8 @@ public sealed class ProgramTests : IDisposable
     {
         using var app = RunningApp.Start("/arcade/lobby");
 
-        RunningApp.WaitUntil(() => app.Screen().Contains("localhost"));
+        // Whether something answers on the default target or not, that target is what the window loads.
+        Assert.Equal(new Uri(LaunchOptions.DefaultTargetUrl), app.On(f => RunningApp.Field<Uri>(f, "_targetUrl")));
         var log = File.ReadAllText(CrashLog);
         Assert.Contains("LaunchOptions", log);
         Assert.Contains("System.ArgumentException: Die Start-URL „/arcade/lobby“", log);
