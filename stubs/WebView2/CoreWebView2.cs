@@ -31,9 +31,9 @@ public enum CoreWebView2WebErrorStatus
 
 public class CoreWebView2NavigationStartingEventArgs : EventArgs
 {
-    internal CoreWebView2NavigationStartingEventArgs(string uri) => Uri = uri;
-
-    public string Uri { get; }
+    internal CoreWebView2NavigationStartingEventArgs()
+    {
+    }
 }
 
 public class CoreWebView2NavigationCompletedEventArgs : EventArgs
@@ -92,7 +92,7 @@ public class CoreWebView2
     /// </summary>
     public async void Navigate(string uri)
     {
-        NavigationStarting?.Invoke(this, new CoreWebView2NavigationStartingEventArgs(uri));
+        NavigationStarting?.Invoke(this, new CoreWebView2NavigationStartingEventArgs());
         var result = await Task.Run(() => Load(uri));
         NavigationCompleted?.Invoke(this, result);
     }

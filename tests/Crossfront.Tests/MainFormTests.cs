@@ -150,7 +150,8 @@ public sealed class MainFormTests : TraceListener, IDisposable
         // A navigation drops the page's fullscreen element: the window stays borderless, and the
         // enter script runs again on the new page.
         server.Gate.Reset();
-        app.On(f => { RunningApp.Field<CoreWebView2>(f, "_core").Navigate(server.Url); return true; });
+        var core = app.Core;
+        app.On(_ => { core.Navigate(server.Url); return true; });
         app.PageFullscreen(false);
         Assert.True(app.On(f => f.FormBorderStyle == FormBorderStyle.None));
         while (_scripts.TryDequeue(out _))
