@@ -163,7 +163,9 @@ internal sealed class WindowFullscreenController
       if (root) {
         mo.observe(root, {
           childList: true,
-          subtree: true
+          subtree: true,
+          attributes: true,
+          attributeFilter: ['hidden']
         });
       }
       window.__cfBetaSurfaceObserver = { check };
