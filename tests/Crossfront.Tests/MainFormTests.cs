@@ -8,8 +8,8 @@ using Xunit;
 namespace CrossfrontDesktop.Tests;
 
 /// <summary>
-/// J4–J13 through MainForm as Program.Main creates it. The scripts that the page would run are
-/// read from what the WebView2 stand-in writes to Trace.
+/// The overlay, fullscreen and shortcut jobs through MainForm as Program.Main creates it. The
+/// scripts that the page would run are read from what the WebView2 stand-in writes to Trace.
 /// </summary>
 public sealed class MainFormTests : TraceListener, IDisposable
 {

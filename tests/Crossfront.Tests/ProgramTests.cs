@@ -5,8 +5,8 @@ using Xunit;
 namespace CrossfrontDesktop.Tests;
 
 /// <summary>
-/// J1 start, J2 crash report, J3 launch URL. Each test writes its crash log into a folder of its
-/// own, which Mono takes for the local application data folder.
+/// The start, the crash report and the launch URL. Each test writes its crash log into a folder of
+/// its own, which Mono takes for the local application data folder.
 /// </summary>
 public sealed class ProgramTests : IDisposable
 {
